@@ -25,6 +25,9 @@ public sealed class ClientState
     public DateTimeOffset? LastObservedUtc { get; set; }
     public int? TrustedUtcOffsetMinutes { get; set; }
     [JsonIgnore] public string? Token { get; set; }
+    public ClientSettings Settings { get; set; } = new();
+    public bool AllowInsecureEndpoint { get; set; }
+    public string? YoutubeSearchQuery { get; set; }
 }
 
 public sealed class FamilyInfo
@@ -83,4 +86,14 @@ public sealed class WhitelistInfo
     public string AutoplayPlaylistMode { get; set; } = "sequential";
     public bool AutoplayLoop { get; set; } = true;
     public List<string> AutoplayPlaylistOrder { get; set; } = new();
+}
+
+/// <summary>
+/// Local preferences chosen in the settings dialog; a null Theme follows the system theme.
+/// </summary>
+public sealed class ClientSettings
+{
+    public bool StartInAppSettingsNavigation { get; set; }
+    public string? Theme { get; set; }
+    public string? CurrentLanguage { get; set; }
 }
