@@ -328,7 +328,7 @@ public sealed class SafeTubeApiClient : IDisposable
             }
         }
 
-        throw ApiFailure($"{message} (HTTP {(int)response.StatusCode})。", response);
+        throw ApiFailure($"{message} (HTTP {(int)response.StatusCode})", response);
     }
 
     /// <summary>
