@@ -28,6 +28,7 @@ public sealed partial class MainPage : Page
             await ConfigureBrowserAsync();
             _clientUuid = await ClientInstallation.GetOrCreateAsync(LocalDataProtection.GetPath("installation-id.txt"));
             _state = await _stateStore.LoadAsync();
+            ApplyTheme();
             // A whitelist bound to another installation id is dropped, so copied state never
             // unlocks playback on this client.
             if (!DevicePlaybackPolicy.HasClientBinding(_state.Whitelist, _clientUuid)) _state.Whitelist = null;

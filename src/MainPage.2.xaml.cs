@@ -79,7 +79,7 @@ namespace GalveRel.Client
                 ex => AppLogger.WriteExceptionAsync("mix.sync_queue_failed", ex));
             ChannelList.ItemsSource = _visibleChannels;
             PlaylistList.ItemsSource = _visiblePlaylists;
-            Loaded += MainPage_Loaded;
+            Loaded += Page_Loaded;
             Unloaded += MainPage_Unloaded;
             _deviceTimer.Tick += DeviceTimer_Tick;
             _refreshTimer.Tick += RefreshTimer_Tick;
@@ -88,8 +88,8 @@ namespace GalveRel.Client
 
         public async Task<bool> ConfirmCloseAsync()
         {
-            // When close protection is off, closing needs no confirmation.
-            return !_state.ProtectClose || await _shutdownCountdown.ConfirmAsync(this, "Close");
+            // When the whitelist needs no PIN, closing needs no confirmation.
+            return !PinPolicy.RequiresPin(_state.Whitelist) || await AuthorizeExitAsync();
         }
 
         private async void MainPage_Loaded(object sender, RoutedEventArgs e)
@@ -135,27 +135,6 @@ namespace GalveRel.Client
             // disposed client.
             _api?.Dispose();
             _api = null;
-        }
-
-        private async Task ConfigureBrowserAsync()
-        {
-            await Browser.EnsureCoreWebView2Async();
-            var settings = Browser.CoreWebView2.Settings;
-            settings.AreDefaultContextMenusEnabled = false;
-            settings.AreDevToolsEnabled = false;
-            settings.IsStatusBarEnabled = false;
-            settings.IsGeneralAutofillEnabled = false;
-            settings.IsPasswordAutosaveEnabled = false;
-            settings.IsBuiltInErrorPageEnabled = false;
-            settings.IsSwipeNavigationEnabled = false;
-            settings.AreBrowserAcceleratorKeysEnabled = false;
-            settings.AreHostObjectsAllowed = false;
-            Browser.CoreWebView2.ProcessFailed += CoreWebView2_ProcessFailed;
-            Browser.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
-            Browser.CoreWebView2.DOMContentLoaded += CoreWebView2_DOMContentLoaded;
-            Browser.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
-            Browser.CoreWebView2.SourceChanged += CoreWebView2_SourceChanged;
-            Browser.CoreWebView2.HistoryChanged += CoreWebView2_HistoryChanged;
         }
 
         private async Task<bool> RefreshContentAsync()
@@ -333,6 +312,7 @@ namespace GalveRel.Client
             // Media messages are rejected from here on, so late reports from the stopped page
             // cannot mark playback as running again.
             _acceptMediaMessages = false;
+            _ = ApplyBrowserPolicyAsync();
             _mediaMonitor.Reset(GetMonotonicSeconds());
             Browser.CoreWebView2?.Stop();
             // Pausing is started but not awaited. Its failures are swallowed, because a page
@@ -349,6 +329,7 @@ namespace GalveRel.Client
         private async Task ApplyBrowserInteractionPolicyAsync()
         {
             if (Browser.CoreWebView2 is null) return;
+            await ApplyBrowserPolicyAsync();
             var allow = DevicePlaybackPolicy.CanInteract(_state.Whitelist);
             var suffix = allow ? null : " disabled";
             // A style element with a fixed id is reused, so repeated calls replace the rules

@@ -144,7 +144,7 @@ public sealed partial class MainPage: Page {
   stage="load_cache";
   // The content is cleared before the cache loads, so items from a previous whitelist never remain
   // visible.
-  ApplyContent(Array.Empty<YoutubeChannelItem>(),Array.Empty<PlaylistItem>(),new(),null);await LoadCachedContentAsync();
+  ApplyContent(Array.Empty<YoutubeChannelItem>(),Array.Empty<PlaylistItem>(),new Dictionary<string,List<VideoItem>>(),null);await LoadCachedContentAsync();
   stage="refresh_content";
   // The navigation version is captured before refreshing. The initial page opens afterwards only
   // if the user has not navigated meanwhile.
@@ -165,7 +165,7 @@ public sealed partial class MainPage: Page {
  /// exists or none is bound. When nothing is selected, BindDevice clears the whole session,
  /// including the PIN. Any new binding resets usage to zero.
  /// </summary>
- async Task<bool> SelectDeviceAsync(){var d=new DeviceSelectionDialog();d.XamlRoot=XamlRoot;if(await d.ShowAsync()!=ContentDialogResult.Primary)return false;bool isNewBinding=_state.Whitelist is null;WhitelistInfo? selected=_state.User?.IsAdmin==true?d.Selected:(d.Whitelists.Count==1||isNewBinding?d.Whitelists.FirstOrDefault():null);if(selected is not null){_state.DeviceId=selected.Id;_state.Whitelist=selected;_state.UsageSeconds=0;}else if(d.BindDevice){_state.Token=null;_state.User=null;_state.DeviceId=null;_state.Whitelist=null;_state.LockPin=null;_state.UsageSeconds=0;}return selected is not null||d.BindDevice;}
+ async Task<bool> SelectDeviceAsync(){var d=new DeviceSelectionDialog(_api!,await _api!.GetWhitelistsAsync());d.XamlRoot=XamlRoot;if(await d.ShowAsync()!=ContentDialogResult.Primary)return false;bool isNewBinding=_state.Whitelist is null;WhitelistInfo? selected=_state.User?.IsAdmin==true?d.Selected:(d.Whitelists.Count==1||isNewBinding?d.Whitelists.FirstOrDefault():null);if(selected is not null){_state.Whitelist=selected;_state.UsageSeconds=0;}else if(d.BindDevice){_state.Token=null;_state.User=null;_state.Whitelist=null;_state.UsageSeconds=0;}return selected is not null||d.BindDevice;}
  async Task ShowSettingsAsync(){var d=new SettingsDialog(_state.EndpointUrl,_state.AllowInsecureEndpoint,_state.Settings);d.XamlRoot=XamlRoot;if(await d.ShowAsync()!=ContentDialogResult.Primary)return;_state.EndpointUrl=d.Endpoint;_state.AllowInsecureEndpoint=d.AllowInsecureEndpoint;_state.Settings.StartInAppSettingsNavigation=d.StartInAppSettingsNavigation;_state.Settings.Theme=d.Theme;_state.Settings.CurrentLanguage=d.CurrentLanguage;_api?.Dispose();_api=new(d.Endpoint,_state.Token);await _stateStore.SaveAsync(_state);ApplyTheme();NavigateInitialContentIfIdle(_userNavigationVersion);}
  async void ProfileButton_Click(object sender,RoutedEventArgs e)=>await ShowSettingsAsync();
  static string FormatLimit(int?minutes)=>minutes is>0?$"{minutes.Value} minutes":"Unlimited";

@@ -101,6 +101,7 @@ public sealed partial class MainPage : Page
 
     private async Task ConfigureBrowserAsync()
     {
+        await Browser.EnsureCoreWebView2Async();
         var settings = Browser.CoreWebView2.Settings;
         // Turning off accelerator keys, context menus and dev tools takes away the built-in ways
         // to leave the page or inspect it. Turning off autofill and password saving stops the
@@ -111,12 +112,19 @@ public sealed partial class MainPage : Page
         settings.IsGeneralAutofillEnabled = false;
         settings.IsPasswordAutosaveEnabled = false;
         settings.IsStatusBarEnabled = false;
+        settings.IsBuiltInErrorPageEnabled = false;
+        settings.IsSwipeNavigationEnabled = false;
+        settings.AreHostObjectsAllowed = false;
         // The navigation and new-window handlers are attached before any content loads, so the
         // first navigation is also checked.
         Browser.NavigationStarting += Browser_NavigationStarting;
         Browser.NavigationCompleted += Browser_NavigationCompleted;
         Browser.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
         Browser.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
+        Browser.CoreWebView2.ProcessFailed += CoreWebView2_ProcessFailed;
+        Browser.CoreWebView2.DOMContentLoaded += CoreWebView2_DOMContentLoaded;
+        Browser.CoreWebView2.SourceChanged += CoreWebView2_SourceChanged;
+        Browser.CoreWebView2.HistoryChanged += CoreWebView2_HistoryChanged;
         // Only the autoplay permission is ever granted here, and only for YouTube URLs. All other
         // requests keep their default state.
         Browser.CoreWebView2.PermissionRequested += (_, args) =>

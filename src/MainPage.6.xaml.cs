@@ -32,7 +32,7 @@ public sealed partial class MainPage : Page
                 _state.User = null; _state.Family = null; _state.Token = null; await _stateStore.SaveAsync(_state); RecreateApiClient(); UpdateIdentityAndPolicy();
                 // Empties the lists shown for the signed-in account before the cached content for
                 // the signed-out state is loaded.
-                ApplyContent(Array.Empty<YoutubeChannelItem>(), Array.Empty<PlaylistItem>(), new(), null);
+                ApplyContent(Array.Empty<YoutubeChannelItem>(), Array.Empty<PlaylistItem>(), new Dictionary<string, List<VideoItem>>(), null);
                 await LoadCachedContentAsync();
                 // Busy is cleared before the network refresh so the page stays usable while
                 // content reloads; the finally clears it again if any step throws.

@@ -67,6 +67,10 @@ public sealed partial class MainPage : Page
             if (!IsUserSelectionCurrent(whitelistId, userId, endpoint)) return;
 
             var updated = refreshedPlaylists.FirstOrDefault(p => p.Id == playlist.Id);
+            // The clicked playlist takes the server's new data and is dropped when the server no
+            // longer has it; the others are kept as loaded.
+            bool IsLoadedPlaylist(PlaylistItem item) => item.Id != playlist.Id || updated is not null;
+            PlaylistItem CloneForCache(PlaylistItem item) => item.Id == playlist.Id ? updated! : item;
             // The retained playlists and their videos are rebuilt from the loaded list, and
             // ApplyContent replaces the displayed content with them.
             var retainedPlaylists = _playlists.Where(IsLoadedPlaylist).Select(CloneForCache).ToList();
@@ -141,7 +145,7 @@ public sealed partial class MainPage : Page
 
     private async Task OpenSettingsAsync()
     {
-        var panel = await CreateDeviceSettingsPanelAsync();
+        var panel = await BuildActivatedPanelAsync();
         var viewer = new ScrollViewer
         {
             Content = panel,

@@ -167,7 +167,7 @@ public sealed partial class MainPage
             return;
         }
         if (_currentVideo != null) SetPlaybackStatus(_currentVideo,
-            completed ? VideoPlaybackStatus.Done : VideoPlaybackStatus.NotPlayed);
+            completed ? VideoPlaybackStatus.Played : VideoPlaybackStatus.NotPlayed);
         _mediaPlaying = false; UpdatePlaybackToggle();
         if (_currentVideo == null) return;
         if (_playlistSequenceActive)
@@ -194,7 +194,7 @@ public sealed partial class MainPage
                     if (!complete) { _playlistSequenceActive = false; return; }
                     if (complete && _playlistVideos.TryGetValue(next.Id, out var nextVideos) && nextVideos.Count > 0)
                     {
-                        StartPlaylistSequence(next.Id, activation: "playlist_sequence");
+                        StartPlaylistSequence(next.Id, source: "playlist_sequence");
                         return;
                     }
                 }
@@ -214,7 +214,7 @@ public sealed partial class MainPage
             }
         }
         else if (ClientPolicy.IsAutoPlayEnabled(_state))
-            await StartAutomaticAsync(1, startNow: true);
+            await StartAutomaticAsync(1, nextPlaylist: true);
     }
 
     private async Task RecordPlaybackAsync(VideoItem video)
@@ -254,7 +254,7 @@ public sealed partial class MainPage
     private static double GetMonotonicSeconds()
         => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
 
-    private async Task EnforceTimePolicyAsync(bool countUsage, double elapsedSeconds = 0)
+    private async Task EnforceTimePolicyAsync(bool countUsage = false, double elapsedSeconds = 0)
     {
         var device = _state.Whitelist;
         // Open client state can legitimately outlive the authenticated session. A

@@ -283,7 +283,7 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private void UpdatePlaybackHighlights(string? url)
+    private void UpdatePlaybackHighlights(string? url = null)
     {
         _highlightUrl = url;
         PlaybackHighlightPolicy.Apply(_channels, _playlists, _playlistVideos,
