@@ -36,7 +36,7 @@ public static partial class ClientPolicy
         string? candidate = uri.Host.Equals("youtu.be", StringComparison.OrdinalIgnoreCase)
             ? segments.FirstOrDefault()
             : segments.Length == 1 && segments[0] == "watch" ? QueryValue(uri, "v")
-            : segments.Length >= 2 && segments[0] is "embed" or "shorts" or "live" or "v" ? segments[1]
+            : segments.Length >= 2 && segments[0] is "embed" or "shorts" or "live" or "v" && segments[1] != "videoseries" ? segments[1]
             : null;
         if (candidate is null || !VideoIdPattern().IsMatch(candidate)) return false;
         videoId = candidate;

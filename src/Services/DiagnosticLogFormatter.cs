@@ -16,6 +16,6 @@ public static class DiagnosticLogFormatter
             var name = pair.Split('=', 2)[0];
             return SecretNames.Any(secret => name.Contains(secret, StringComparison.OrdinalIgnoreCase)) ? name + "=***" : pair;
         }));
-        return uri.GetLeftPart(UriPartial.Path) + (query.Length > 0 ? "?" + query : string.Empty);
+        return uri.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped) + (query.Length > 0 ? "?" + query : string.Empty);
     }
 }
