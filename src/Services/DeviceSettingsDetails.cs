@@ -21,7 +21,7 @@ public sealed record DeviceSettingsDetails(string Label, string Value, bool Full
             new("Whitelist", w.ToString()),
             new("Client", w.ClientName ?? "Unnamed"),
             new("Status", w.IsActive ? "Active" : "Disabled"),
-            new("PIN required", YesNo(w.PinRequired == true)),
+            new("PIN required", YesNo(PinPolicy.RequiresPin(w))),
             new("Daily limit (weekdays)", FormatLimit(w.DailyMaxScreenTimeWeekdays)),
             new("Daily limit (weekends)", FormatLimit(w.DailyMaxScreenTimeWeekends)),
             new("Viewing hours (weekdays)", FormatWindow(w.StartTimeWeekdays, w.EndTimeWeekdays)),
