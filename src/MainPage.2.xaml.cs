@@ -498,7 +498,7 @@ namespace GalveRel.Client
             {
                 var json = await Browser.ExecuteScriptAsync(ClientPolicy.YoutubePlayerNavigationScript(request));
                 if (ClientPolicy.DecodeScriptResult(json) is { } uriText && Uri.TryCreate(uriText, UriKind.Absolute, out var uri))
-                    NavigateFromApp(uri);
+                    await OpenBrowserLinkAsync(uri, "player_navigation");
             }
             catch { }
         }

@@ -53,9 +53,9 @@ public sealed partial class MainPage: Page {
 
  void InitializeTrustedClock(){
   DateTimeOffset now=DateTimeOffset.UtcNow;
-  // The last observed UTC instant is preferred over the local system time, so winding the PC clock
-  // back before startup does not rewind the trusted clock.
-  _trustedUtcBase=_state.LastObservedUtc?.ToUniversalTime()??now;
+  // The later of the last observed UTC instant and the system time is taken, so winding the PC
+  // clock back before startup does not rewind the trusted clock.
+  _trustedUtcBase=_state.LastObservedUtc?.ToUniversalTime() is { } observed&&observed>now?observed:now;
   // The offset is clamped to ±840 minutes (±14 h), the widest real UTC offset. Without the
   // persisted server offset, the local time zone is used at the base instant.
   _trustedLocalOffset=_state.TrustedUtcOffsetMinutes.HasValue?TimeSpan.FromMinutes(Math.Clamp(_state.TrustedUtcOffsetMinutes.Value,-840,840)) : TimeZoneInfo.Local.GetUtcOffset(_trustedUtcBase);

@@ -202,7 +202,7 @@ public sealed partial class MainPage : Page
             if (video.dataset.galverelObserved === '1') return;
             video.dataset.galverelObserved = '1';
             video.addEventListener('playing', () => send('playing', video));
-            video.addEventListener('timeupdate', () => send('playing', video));
+            video.addEventListener('timeupdate', () => { if (!video.paused) send('playing', video); });
             video.addEventListener('pause', () => { if (!video.ended) send('paused', video); });
             video.addEventListener('waiting', () => send('waiting', video));
             video.addEventListener('stalled', () => send('waiting', video, 'media stalled'));

@@ -188,12 +188,11 @@ public sealed partial class MainPage
     private void CoreWebView2_HistoryChanged(CoreWebView2 sender, object args) => _ = ApplyBrowserInteractionPolicyAsync();
 
     /// <summary>
-    /// The injected script's messages, accepted only while the page that sent them is the one the
-    /// app loaded: links go through the allow list, media reports through the playback monitor.
+    /// The injected script's messages: links go through the allow list, media reports through the
+    /// playback monitor, the latter only while the app accepts media messages.
     /// </summary>
     private void CoreWebView2_WebMessageReceived(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs args)
     {
-        if (!_acceptMediaMessages) return;
         using var message = JsonDocument.Parse(args.WebMessageAsJson);
         var root = message.RootElement;
         if (root.ValueKind != JsonValueKind.Object) return;
@@ -205,7 +204,7 @@ public sealed partial class MainPage
             else LogInvalidBrowserLink("page_link", url ?? string.Empty);
             return;
         }
-        if (Text("source") != "galverel-media") return;
+        if (!_acceptMediaMessages || Text("source") != "galverel-media") return;
         var videoId = Text("videoId");
         var decision = _mediaMonitor.Observe(videoId ?? url, Text("state"), GetJsonDouble(root, "currentTime"),
             GetJsonDouble(root, "duration"), (int)GetJsonDouble(root, "readyState"), GetMonotonicSeconds());

@@ -120,7 +120,7 @@ public sealed partial class MainPage
             if (!playlist.Videos.SequenceEqual(playlistVideos)) playlist.Videos = playlistVideos;
             if (!string.IsNullOrEmpty(query) && !playlistMatches && playlist.Videos.Count > 0) playlist.IsExpanded = true;
         }
-        Replace(_visiblePlaylists, _playlists.Where(playlist => Matches(playlist.Name) || Matches(playlist.PlaylistType)));
+        Replace(_visiblePlaylists, _playlists.Where(playlist => Matches(playlist.Name) || Matches(playlist.PlaylistType) || playlist.Videos.Count > 0));
     }
 
     private static void Replace<T>(ObservableCollection<T> target, IEnumerable<T> items)
@@ -161,13 +161,13 @@ public sealed partial class MainPage
     private async void MoveToNextVideo(bool completed = true)
     {
         if (_state.Whitelist?.IsActive != true || RestrictionPanel.Visibility == Visibility.Visible) return;
+        if (_currentVideo != null) SetPlaybackStatus(_currentVideo,
+            completed ? VideoPlaybackStatus.Played : VideoPlaybackStatus.NotPlayed);
         if (_automaticPlayback)
         {
             await AdvanceAutomaticAsync(1);
             return;
         }
-        if (_currentVideo != null) SetPlaybackStatus(_currentVideo,
-            completed ? VideoPlaybackStatus.Played : VideoPlaybackStatus.NotPlayed);
         _mediaPlaying = false; UpdatePlaybackToggle();
         if (_currentVideo == null) return;
         if (_playlistSequenceActive)
@@ -269,7 +269,7 @@ public sealed partial class MainPage
             return;
         }
         var trustedUtc = GetTrustedUtcNow();
-        var trustedLocalNow = TimeZoneInfo.ConvertTime(trustedUtc, TimeZoneInfo.Local).DateTime;
+        var trustedLocalNow = trustedUtc.ToOffset(_trustedLocalOffset).DateTime;
         var usageDate = trustedLocalNow.ToString("yyyy-MM-dd");
         if (!string.Equals(_state.UsageDate, usageDate, StringComparison.Ordinal))
         {

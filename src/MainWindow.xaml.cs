@@ -31,7 +31,8 @@ public sealed partial class MainWindow : Window
         {
             if (_closeAllowed) return;
             args.Cancel = true;
-            if (!await Page.ConfirmCloseAsync()) return;
+            try { if (!await Page.ConfirmCloseAsync()) return; }
+            catch (Exception exception) { await AppLogger.WriteExceptionAsync("app.close_confirmation_failed", exception); return; }
             _closeAllowed = true;
             Close();
         };
