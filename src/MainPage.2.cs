@@ -19,8 +19,9 @@ public sealed partial class MainPage : Page
 {
     private async void Page_Loaded(object sender, RoutedEventArgs e)
     {
-        // Loaded can fire more than once for the same page; the flag keeps setup to a single run.
-        if (_initialized) return; _initialized = true; SetBusy("initialization", "Initializing TubeWhitelist…");
+        // Loaded can fire more than once for the same page; the flag keeps setup to a single run. A
+        // page re-attached after Unloaded gets back the API client and timers that Unloaded released.
+        if (_initialized) { if (_resumeOnLoad) { _resumeOnLoad = false; RecreateApiClient(); _deviceTimer.Start(); _refreshTimer.Start(); _playbackTimer.Start(); } return; } _initialized = true; SetBusy("initialization", "Initializing TubeWhitelist…");
         try
         {
             await Browser.EnsureCoreWebView2Async();

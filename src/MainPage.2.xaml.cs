@@ -55,6 +55,7 @@ namespace GalveRel.Client
         private long _lastPlaybackTimestamp = Stopwatch.GetTimestamp();
         private readonly ShutdownCountdown _shutdownCountdown = new();
         private readonly HashSet<string> _playlistRefreshes = new(StringComparer.OrdinalIgnoreCase);
+        private bool _resumeOnLoad;
 
         public MainPage()
         {
@@ -132,7 +133,8 @@ namespace GalveRel.Client
             _playbackTimer.Stop();
             DismissVideoApplication();
             // With _api cleared, refresh and device sync return false at once instead of using a
-            // disposed client.
+            // disposed client; a released client is rebuilt when the page is loaded again.
+            _resumeOnLoad = _api is not null;
             _api?.Dispose();
             _api = null;
         }

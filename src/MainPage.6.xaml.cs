@@ -39,6 +39,13 @@ public sealed partial class MainPage : Page
                 SetBusy("login", null);
                 await RefreshContentAsync(); StatusText.Text = "Signed out";
             }
+            catch (Exception ex)
+            {
+                // A failed save or reload still leaves this session signed out, with a client that
+                // carries no token.
+                await AppLogger.WriteExceptionAsync("logout.failed", ex);
+                RecreateApiClient(); UpdateIdentityAndPolicy(); ShowError(FriendlyMessage(ex, "Signed out, but the local state could not be saved or reloaded."));
+            }
             finally { SetBusy("login", null); }
             return;
         }

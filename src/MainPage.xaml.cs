@@ -144,7 +144,7 @@ public sealed partial class MainPage : Page
             // The server may resolve the link to a URL that is already allowed, in which case it
             // is opened directly instead of prompting.
             if (IsAllowed(new Uri(target.Url)))
-                NavigateFromPageLink(uri, requestId, source);
+                NavigateFromPageLink(new Uri(target.Url), requestId, source);
             else ShowWhitelistApplicationPrompt(VideoApplicationPromptState
                 .ForTarget(device.Id, _clientUuid, _state.EndpointUrl, target));
         }

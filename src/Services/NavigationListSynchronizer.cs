@@ -42,9 +42,9 @@ public static class NavigationListSynchronizer
             // slot.
             if (i >= target.Count || !EqualityComparer<T>.Default.Equals(target[i], source[i]))
             {
-                var existing = target.IndexOf(source[i]);
+                var existing = target.Skip(i).ToList().IndexOf(source[i]);
                 if (existing >= 0)
-                    target.Move(existing, i);
+                    target.Move(i + existing, i);
                 else
                     target.Insert(i, source[i]);
             }

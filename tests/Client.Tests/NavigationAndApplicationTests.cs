@@ -28,6 +28,7 @@ public sealed class NavigationAndApplicationTests
     [InlineData("", "a,b")]
     [InlineData("a,b", "")]
     [InlineData("a,b,c", "c,b,a")]
+    [InlineData("a,b", "a,a,b")]
     public void Apply_MatchesIncomingOrderRemovingOnlyStaleItems(string start, string incoming)
     {
         string[] Split(string s) => s.Split(',', StringSplitOptions.RemoveEmptyEntries);
