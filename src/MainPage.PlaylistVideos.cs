@@ -15,12 +15,9 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Windowing;
 using Microsoft.Web.WebView2.Core;
-using GalveRel.Client;
 using GalveRel.Client.Models;
 using WinRT.Interop;
 using GalveRel.Client.Services;
-using WinRTFormatException = System.FormatException;
-using WinRTException = System.Exception;
 using Windows.Graphics;
 using Windows.Networking;
 using Windows.Networking.Sockets;
@@ -80,7 +77,7 @@ public sealed partial class MainPage : Page
             var version = MixPlaylistSyncPolicy.IsMix(playlist) ? playlist.UpdatedAt : null;
             if (version.HasValue) _playlistVideoVersions[playlist.Id] = version.Value;
             try { if (!await PersistContentCacheAsync(whitelistId, userId, endpoint)) return false; }
-            catch (WinRTException ex)
+            catch (Exception ex)
             {
                 if (IsCurrentSyncRequest())
                 {
@@ -98,7 +95,7 @@ public sealed partial class MainPage : Page
             StatusText.Text = videos.Count > 0 ? $"{playlist.Name}: loaded {videos.Count} videos" : "This playlist has no playable videos. For YouTube playlists, check server synchronization and the API key.";
             return true;
         }
-        catch (WinRTException exception)
+        catch (Exception exception)
         {
             if (IsCurrentSyncRequest())
                 StatusText.Text = FriendlyMessage(exception, "Could not refresh the video list. The local cache was preserved.");

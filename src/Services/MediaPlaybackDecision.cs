@@ -5,7 +5,6 @@ using Microsoft.Web.WebView2.Core;
 using GalveRel.Client.Models;
 using Windows.Media.Core;
 using Windows.Media.Playback;
-using MediaPlaybackState = Windows.Media.Playback.MediaPlaybackState;
 
 namespace GalveRel.Client.Services;
 
