@@ -10,13 +10,13 @@ public static class ShortcutKeyPolicy
         // can block it.
         if (ctrl && alt && key == (int)VirtualKey.Delete) return false;
 
-        // Always blocked: Windows, screenshot, application menu and launch keys.
+        // Always blocked: Windows, screenshot, application menu, browser search and home, and launch keys.
         if (key is (int)VirtualKey.Snapshot
             or (int)VirtualKey.LeftWindows
             or (int)VirtualKey.RightWindows
             or (int)VirtualKey.Application
-            or 170
-            or 172
+            or (int)VirtualKey.Search
+            or (int)VirtualKey.GoHome
             or 180
             or 181
             or 182
