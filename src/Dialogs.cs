@@ -170,7 +170,7 @@ public sealed class SettingsDialog : FormDialog
     public string Endpoint => _endpoint.Text.Trim();
     public bool AllowInsecureEndpoint => _allowInsecure.IsChecked == true;
     public bool StartInAppSettingsNavigation => _startInAppSettingsNavigation.IsOn;
-    public string? Theme => _theme.SelectedItem as string is "Light" or "Dark" ? (string)_theme.SelectedItem : null;
+    public string? Theme => _theme.SelectedItem is string theme and ("Light" or "Dark") ? theme : null;
     public string? CurrentLanguage => string.IsNullOrWhiteSpace(_language.Text) ? null : _language.Text.Trim();
 
     protected override Task<string?> AcceptAsync() => Task.FromResult(ClientLoginValidator.ValidateEndpoint(Endpoint, AllowInsecureEndpoint));
