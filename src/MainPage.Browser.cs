@@ -13,7 +13,6 @@ using GalveRel.Client.Services;
 using QRCoder;
 using Windows.Storage.Streams;
 using UiImage = Microsoft.UI.Xaml.Controls.Image;
-using UiApplication = Microsoft.UI.Xaml.Application;
 
 namespace GalveRel.Client;
 
@@ -41,17 +40,16 @@ public sealed partial class MainPage : Page
 
     private async Task<StackPanel> BuildActivatedPanelAsync()
     {
-        // Despite its name, this holds PNG bytes: error correction level Q, 8 pixels per module,
-        // drawing the quiet zone. The "D" format gives the hyphenated 36-character UUID, the same
-        // text shown below.
-        var svg = PngByteQRCodeHelper.GetQRCode(_clientUuid.ToString("D"), QRCodeGenerator.ECCLevel.Q, 8, true);
+        // PNG bytes: error correction level Q, 8 pixels per module, drawing the quiet zone. The "D"
+        // format gives the hyphenated 36-character UUID, the same text shown below.
+        var png = PngByteQRCodeHelper.GetQRCode(_clientUuid.ToString("D"), QRCodeGenerator.ECCLevel.Q, 8, true);
         using var stream = new InMemoryRandomAccessStream();
         // The writer is disposed before the bitmap reads the stream, so StoreAsync must finish
         // inside this block. The bytes were written from position 0, and the stream is read from
         // there too.
         using (var writer = new DataWriter(stream.GetOutputStreamAt(0)))
         {
-            writer.WriteBytes(svg);
+            writer.WriteBytes(png);
             await writer.StoreAsync();
         }
 

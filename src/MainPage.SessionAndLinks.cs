@@ -197,8 +197,8 @@ public sealed partial class MainPage: Page {
   if(args.WebErrorStatus==CoreWebView2WebErrorStatus.OperationCanceled)return;
   _acceptMediaMessages=args.IsSuccess;StatusText.Text=args.IsSuccess?"Page loaded":"The page cannot play this video. Trying the next item.";
   if(!args.IsSuccess){
-   string name=_activePlaybackRequestId??Guid.NewGuid().ToString("N");
-   LogPlaybackEvent("playback.failed",name,_activePlaybackSource,Browser.Source?.AbsoluteUri,"navigation_failed:"+args.WebErrorStatus);
+   string requestId=_activePlaybackRequestId??Guid.NewGuid().ToString("N");
+   LogPlaybackEvent("playback.failed",requestId,_activePlaybackSource,Browser.Source?.AbsoluteUri,"navigation_failed:"+args.WebErrorStatus);
    MoveToNextVideo(false);
   }
  }

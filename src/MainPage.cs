@@ -110,8 +110,8 @@ public sealed partial class MainPage
         foreach (var playlist in _playlists)
         {
             var playlistMatches = Matches(playlist.Name) || Matches(playlist.PlaylistType);
-            playlist.CachedVideoCount = playlist.Id != null && _playlistVideos.TryGetValue(playlist.Id, out var cachedCount)
-                ? cachedCount.Count : null;
+            playlist.CachedVideoCount = playlist.Id != null && _playlistVideos.TryGetValue(playlist.Id, out var cachedVideos)
+                ? cachedVideos.Count : null;
             var playlistVideos = playlist.Id != null && _playlistVideos.TryGetValue(playlist.Id, out var videos)
                 ? videos.OrderBy(video => video.OrderId).Where(video => Matches(video.Title)).ToList()
                 : [];

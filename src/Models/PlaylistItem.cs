@@ -25,7 +25,7 @@ public sealed class PlaylistItem : INotifyPropertyChanged
             _name = value;
             PropertyChanged?.Invoke(this, new(nameof(Name)));
             // DisplayName depends on Name, so it must be raised too.
-            NotifyTitle();
+            NotifyDisplayName();
         }
     }
     [JsonPropertyName("url")] public string? Url { get; set; }
@@ -73,18 +73,18 @@ public sealed class PlaylistItem : INotifyPropertyChanged
                 return;
             }
             _videoNumber = value;
-            NotifyTitle();
+            NotifyDisplayName();
         }
     }
 
-    [JsonIgnore] public int? CachedVideoCount { get => _cachedVideoCount; set { if (_cachedVideoCount == value) return; _cachedVideoCount = value; NotifyTitle(); } }
+    [JsonIgnore] public int? CachedVideoCount { get => _cachedVideoCount; set { if (_cachedVideoCount == value) return; _cachedVideoCount = value; NotifyDisplayName(); } }
     /// <summary>
     /// The cached count wins over the server count, for example cached 12 and server 10 shows
     /// "Name[12]"; with neither it shows 0.
     /// </summary>
     [JsonIgnore] public string DisplayName => $"{Name ?? "Untitled playlist"}[{CachedVideoCount ?? VideoNumber ?? 0}]";
     private int? _cachedVideoCount;
-    private void NotifyTitle() => PropertyChanged?.Invoke(this, new(nameof(DisplayName)));
+    private void NotifyDisplayName() => PropertyChanged?.Invoke(this, new(nameof(DisplayName)));
     private bool _isCurrent;
     [JsonIgnore] public bool IsCurrent { get => _isCurrent; set { if (_isCurrent == value) return; _isCurrent = value; PropertyChanged?.Invoke(this, new(nameof(IsCurrent))); } }
     [JsonIgnore] public string TypeGlyph => IsYoutubePlaylist ? "\uE714" : "\uE8F1";

@@ -22,7 +22,7 @@ public static class PlaybackHighlightPolicy
         string? videoId = null;
         var youtubeVideo = target is not null && ClientPolicy.TryGetYoutubeVideoId(target, out videoId);
         // A queued video counts only if its URL still matches what is visible.
-        var queued = queuedVideo is not null && QueueOwnsCurrentVideo(queuedVideo) ? queuedVideo : null;
+        var queued = queuedVideo is not null && MatchesVisibleUrl(queuedVideo) ? queuedVideo : null;
 
         // The database-assigned queue owner may identify the exact occurrence in a
         // repeated playlist, including one that was not started from a playlist
@@ -44,10 +44,10 @@ public static class PlaybackHighlightPolicy
         ownerId ??= youtubeVideo || queued is not null
             ? playlists
                 .FirstOrDefault(p => p.Id is not null && videos.TryGetValue(p.Id, out var playlistVideos) &&
-                    playlistVideos.Any(video => QueueOwnsCurrentVideo(video)))?.Id
+                    playlistVideos.Any(video => MatchesVisibleUrl(video)))?.Id
             : null;
         var playingVideo = ownerId is not null && videos.TryGetValue(ownerId, out var queue)
-            ? queue.FirstOrDefault(v => QueueOwnsCurrentVideo(v) &&
+            ? queue.FirstOrDefault(v => MatchesVisibleUrl(v) &&
                 (queued?.Id is null || v.Id == queued.Id))
             : null;
         // Page context wins for the channel only when it describes the same video.
@@ -56,7 +56,7 @@ public static class PlaybackHighlightPolicy
             : null;
         playingChannelId ??= queued?.ChannelId ?? playingVideo?.ChannelId;
         playingChannelId ??= youtubeVideo
-            ? videos.Values.SelectMany(v => v).FirstOrDefault(v => QueueOwnsCurrentVideo(v) &&
+            ? videos.Values.SelectMany(v => v).FirstOrDefault(v => MatchesVisibleUrl(v) &&
                 !string.IsNullOrWhiteSpace(v.ChannelId))?.ChannelId
             : null;
 
@@ -75,7 +75,7 @@ public static class PlaybackHighlightPolicy
 
         // YouTube URLs match by video ID, ignoring list and time parameters; any other URL must
         // match exactly.
-        bool QueueOwnsCurrentVideo(VideoItem video) =>
+        bool MatchesVisibleUrl(VideoItem video) =>
             Uri.TryCreate(video.Url, UriKind.Absolute, out var itemUri) &&
             (!youtubeVideo
                 ? target is not null && itemUri.AbsoluteUri == target.AbsoluteUri
